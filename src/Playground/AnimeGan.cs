@@ -111,10 +111,10 @@ namespace Playground
             try
             {
                 using var image = Image.Load<Rgb24>(imageFullPath);
-                Size origSize = image.Size;
+                Size origSize = image.Size();
                 // Each side is rounded down to a multiple of 8 and then raised to at least 256,
                 // for example 1023x700 becomes 1016x696.
-                Size newSize = new Size(ToMultiple(image.Size.Width), ToMultiple(image.Size.Height));
+                Size newSize = new Size(ToMultiple(image.Size().Width), ToMultiple(image.Size().Height));
                 // In Exception mode the image must already be the target size; any side that
                 // ToMultiple would change makes the call fail before inference.
                 if (this.ModelOptions.ImageNormalization == Options.SizeNormalizationMethods.Exception && origSize != newSize)

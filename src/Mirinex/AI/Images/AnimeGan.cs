@@ -121,10 +121,10 @@ public partial class AnimeGan : IDisposable
 
             using (Image<Rgb24> image = Image.Load<Rgb24>(imageFullPath))
             {
-                origSize = image.Size;
+                origSize = image.Size();
                 // Each side is rounded down to a multiple of 8 but raised to at least 256. For
                 // example, 1023x700 becomes 1016x696 and 200x300 becomes 256x296.
-                newSize = new Size(ToMultiple(image.Size.Width), ToMultiple(image.Size.Height));
+                newSize = new Size(ToMultiple(image.Size().Width), ToMultiple(image.Size().Height));
 
                 // Rejects any image whose size the rounding changes, including a side that is a
                 // multiple of 8 but below 256.

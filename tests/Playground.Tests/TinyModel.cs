@@ -1,5 +1,5 @@
 // Writes the tiny ONNX models and pictures the tests need: ir_version 7, opset 13, one node from a
-// float input shaped [1,h,w,3] to one output, encoded as protobuf by hand.
+// float input shaped [1,h,w,3] through Neg to one output, encoded as protobuf by hand.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -11,11 +11,11 @@ namespace AnimeGanTests;
 
 static class TinyModel
 {
-    public static string Write(string path, string inputName = "AnimeGANv3_input:0", string op = "Neg")
+    public static string Write(string path, string inputName = "AnimeGANv3_input:0")
     {
         byte[] shape = Join(Bytes(1, Int(1, 1)), Bytes(1, Str(2, "h")), Bytes(1, Str(2, "w")), Bytes(1, Int(1, 3)));
         byte[] type = Bytes(1, Join(Int(1, 1), Bytes(2, shape)));
-        byte[] node = Join(Str(1, inputName), Str(2, "out"), Str(4, op));
+        byte[] node = Join(Str(1, inputName), Str(2, "out"), Str(4, "Neg"));
         byte[] graph = Join(Bytes(1, node), Str(2, "g"), Bytes(11, Join(Str(1, inputName), Bytes(2, type))), Bytes(12, Join(Str(1, "out"), Bytes(2, type))));
         File.WriteAllBytes(path, Join(Int(1, 7), Bytes(7, graph), Bytes(8, Int(2, 13))));
         return path;

@@ -82,7 +82,7 @@ namespace Playground
                 sessionOptions.AppendExecutionProvider_CUDA(0);
                 _logger.Information("CUDA GPU is available. Using GPU for inference.");
             }
-            else if (IsGpuAvailable())
+            else
             {
                 if (ModelOptions.ForceUseCPU)
                     _logger.Information("Forced using CPU for inference.");
@@ -95,6 +95,7 @@ namespace Playground
             inputTensorName = session.InputNames.FirstOrDefault(m => m.ToLower().StartsWith("animeganv3_input") || m.ToLower().StartsWith("animeganv2_input"));
             if (inputTensorName == null)
             {
+                session.Dispose();
                 throw new ArgumentException("Model isn't AnimeGanV2 or AnimeGanV3 model");
             }
         }
@@ -123,11 +124,11 @@ namespace Playground
                     throw new ArgumentException($"The image {imageFullPath} has no height or width in pixels divisible by 8. Image size is {origSize.Width}px : {origSize.Height}px.");
                 }
                 // A resize scales the whole picture, while a crop keeps the region that starts at
-                // the top-left corner and drops the rest.
+                // the top-left corner and drops the rest; a side below 256 is stretched to 256 first.
                 if (this.ModelOptions.ImageNormalization == Options.SizeNormalizationMethods.Resize || this.ModelOptions.ImageNormalization == Options.SizeNormalizationMethods.ResizeAndReturnOriginalSize)
                     image.Mutate(x => x.Resize(newSize.Width, newSize.Height));
                 else if (this.ModelOptions.ImageNormalization == Options.SizeNormalizationMethods.Crop || this.ModelOptions.ImageNormalization == Options.SizeNormalizationMethods.CropAndReturnOriginalSize)
-                    image.Mutate(x => x.Crop(newSize.Width, newSize.Height));
+                    image.Mutate(x => x.Resize(Math.Max(origSize.Width, newSize.Width), Math.Max(origSize.Height, newSize.Height)).Crop(newSize.Width, newSize.Height));
 
                 // In every mode that reaches this step, the image dimensions equal newSize, so the
                 // tensor shape follows the normalized size.

@@ -36,6 +36,10 @@ public class AnimeGanTests
         AssertInverted(result, 0, 0);
         AssertInverted(result, 120, 200);
         AssertInverted(result, 295, 255);
+
+        // A side below 256 is stretched to 256 before the crop.
+        using Image<Rgb24> small = animeGan.Convert(Picture(200, 300));
+        Assert.Equal(new Size(256, 296), small.Size());
     }
 
     [Fact]
@@ -45,6 +49,8 @@ public class AnimeGanTests
         using Image<Rgb24> result = animeGan.Convert(Picture(256, 256));
 
         AssertInverted(result, 255, 128);
+        using Image<Rgb24> small = animeGan.Convert(Picture(200, 300));
+        Assert.Equal(new Size(256, 296), small.Size());
     }
 
     [Theory]

@@ -85,6 +85,7 @@ public partial class AnimeGan : IDisposable
         // Null means no input name passed the filter, or the model declares no inputs.
         if (inputTensorName == null)
         {
+            session.Dispose();
             throw new ArgumentException("Model isn't AnimeGanV2 or AnimeGanV3 model");
         }
     }
@@ -147,8 +148,9 @@ public partial class AnimeGan : IDisposable
                     ModelOptions.ImageNormalization == Options.SizeNormalizationMethods.CropAndReturnOriginalSize)
                 {
                     // Crop(width, height) keeps the region anchored at the top-left corner, so the
-                    // right and bottom edges are cut off.
-                    image.Mutate(x => x.Crop(newSize.Width, newSize.Height));
+                    // right and bottom edges are cut off. A side below 256 is first stretched to
+                    // 256, since a crop cannot enlarge it.
+                    image.Mutate(x => x.Resize(Math.Max(origSize.Width, newSize.Width), Math.Max(origSize.Height, newSize.Height)).Crop(newSize.Width, newSize.Height));
                 }
 
                 var inputTensor = PreprocessImage(image);

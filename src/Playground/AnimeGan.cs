@@ -15,8 +15,6 @@ using Microsoft.ML.OnnxRuntime.Tensors;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
-using SixLabors.ImageSharp.Processing.Processors.Transforms;
-using NamedOnnxValue = Microsoft.ML.OnnxRuntime.NamedOnnxValue;
 using Serilog;
 
 namespace Playground

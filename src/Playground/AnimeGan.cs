@@ -172,7 +172,7 @@ namespace Playground
         /// Examples: 1023 gives 1016, an exact multiple such as 512 stays 512, and 100 gives 96,
         /// which the floor lifts to 256.
         /// </summary>
-        static int ToMultiple(int x) => Math.Max(256, x - ((x) % 8));
+        static int ToMultiple(int x) => Math.Max(256, x - x % 8);
 
 
         /// <summary>
@@ -210,10 +210,8 @@ namespace Playground
         /// </summary>
         private Image<Rgb24> PostprocessOutput(Tensor<float> outputTensor)
         {
-            var outputBatch = outputTensor.Dimensions[0];
             var outputHeight = outputTensor.Dimensions[1];
             var outputWidth = outputTensor.Dimensions[2];
-            var outputChannels = outputTensor.Dimensions[3];
 
             var outputImage = new Image<Rgb24>(outputWidth, outputHeight);
             outputImage.ProcessPixelRows(accessor =>
